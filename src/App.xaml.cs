@@ -1,0 +1,9 @@
+using System.CodeDom.Compiler;
+using System.Windows;
+
+namespace Renrozo.ModManager.Desktop;
+
+/// <summary>
+/// Interaction logic for App.xaml
+/// </summary>
+public partial class App : Application;
