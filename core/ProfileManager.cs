@@ -9,6 +9,7 @@ namespace Renrozo.ModManager;
 public sealed partial class ProfileManager : IDisposable
 {
     private readonly FileStream lockFile;
+    private readonly PortableStorage storage;
 
     public string GameDirectory { get; }
     public string DataDirectory { get; }
@@ -19,7 +20,8 @@ public sealed partial class ProfileManager : IDisposable
     {
         ValidateGame(gameDirectory);
         GameDirectory = Path.GetFullPath(gameDirectory);
-        DataDirectory = new PortableStorage(executableDirectory).RootDirectory;
+        storage = new PortableStorage(executableDirectory);
+        DataDirectory = storage.RootDirectory;
         Directory.CreateDirectory(DataDirectory);
         lockFile = new FileStream(Path.Combine(DataDirectory, ".lock"), FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None);
         try { State = Json.Read<ManagerState>(StateFile) ?? new ManagerState(); }
