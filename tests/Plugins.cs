@@ -9,7 +9,10 @@ namespace BepInEx
     public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
     [AttributeUsage(AttributeTargets.Class)]
-    public sealed class BepInPlugin(string GUID, string Name, string Version) : Attribute;
+    public sealed class BepInPlugin : Attribute
+    {
+        public BepInPlugin(string GUID, string Name, string Version) { }
+    }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class BepInDependency : Attribute
@@ -19,7 +22,10 @@ namespace BepInEx
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public sealed class BepInIncompatibility(string guid) : Attribute;
+    public sealed class BepInIncompatibility : Attribute
+    {
+        public BepInIncompatibility(string guid) { }
+    }
 }
 
 namespace Renrozo.ModManager.Tests
