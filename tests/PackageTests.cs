@@ -27,6 +27,26 @@ public class PackageTests
         Assert.True(File.Exists(Path.Combine(again.PackageDirectory(profile, profile.Mods[0]), "Solo.dll")));
         Assert.Equal(Path.Combine(again.PackageDirectory(profile, profile.Mods[1]), "Pack", "ReadMe.TXT"), again.FindReadme(profile, profile.Mods[1]));
         Assert.Null(again.FindReadme(profile, profile.Mods[0]));
+
+        File.Delete(zip);
+        ZipFile.CreateFromDirectory(Path.GetDirectoryName(temp.Write("zip2/Other.dll"))!, zip);
+        again.Install(profile, zip);
+        Assert.Equal(2, profile.Mods.Count);
+        Assert.False(Directory.Exists(Path.Combine(again.PackageDirectory(profile, profile.Mods[1]), "Pack")));
+    }
+
+    [Fact]
+    public void PackageFilesFollowNoLink()
+    {
+        using var temp = new TempGame();
+        temp.Write("package/own.dll");
+        temp.Write("elsewhere/secret.dll");
+        string link = Path.Combine(temp.Root, "package", "link");
+        Directory.CreateSymbolicLink(link, Path.Combine(temp.Root, "elsewhere"));
+        Assert.Equal([Path.Combine(temp.Root, "package", "own.dll")], SafeFiles.Files(Path.Combine(temp.Root, "package")));
+        Assert.Empty(SafeFiles.Files(link));
+        Assert.Throws<IOException>(() => SafeFiles.NoLinks(link));
+        SafeFiles.NoLinks(Path.Combine(temp.Root, "package", "own.dll"));
     }
 
     [Fact]

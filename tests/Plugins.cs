@@ -1,11 +1,11 @@
+// Stand-ins for BepInEx 5's plugin attributes (BepInEx is not a served package), with the same
+// names and constructors, and a helper that writes real plugin .dll files that carry them.
 using System.Reflection;
 using System.Reflection.Emit;
 using BepInEx;
 
 namespace BepInEx
 {
-    // Stand-ins for BepInEx 5's attributes (BepInEx is not a served package): same names and
-    // constructors, so the test plugins declare what real BepInEx plugins declare.
     public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
 
     [AttributeUsage(AttributeTargets.Class)]
