@@ -51,9 +51,9 @@ public sealed partial class ProfileManager
             }
         }
         if (Directory.Exists(PluginsDirectory)) Directory.Delete(PluginsDirectory, true);
+        Directory.CreateDirectory(PluginsDirectory);
         foreach (var package in profile.Mods.Where(m => m.Enabled))
             CopyDirectory(PackageDirectory(profile, package), Path.Combine(PluginsDirectory, package.Id));
-        Directory.CreateDirectory(PluginsDirectory);
         if (State.ActiveProfileId != profile.Id)
             CopyDirectory(Path.Combine(ListDirectory(profile), "config"), Path.Combine(GameDirectory, "BepInEx", "config"));
         State.Deployed = PluginFiles();
