@@ -1,5 +1,3 @@
-using System.Security.Cryptography;
-
 namespace Renrozo.ModManager;
 
 public sealed partial class ProfileManager
@@ -11,7 +9,7 @@ public sealed partial class ProfileManager
     /// </summary>
     private Dictionary<string, string> PluginFiles() => SafeFiles.Files(PluginsDirectory).ToDictionary(
         f => Path.GetRelativePath(PluginsDirectory, f).Replace('\\', '/'),
-        f => { using var stream = File.OpenRead(f); return Convert.ToHexString(SHA256.HashData(stream)); });
+        SafeFiles.Sha256);
 
     private static bool Same(IReadOnlyDictionary<string, string> a, IReadOnlyDictionary<string, string> b) =>
         a.Count == b.Count && a.All(f => b.TryGetValue(f.Key, out var hash) && hash == f.Value);

@@ -1,3 +1,5 @@
+using System.Security.Cryptography;
+
 namespace Renrozo.ModManager;
 
 public static class SafeFiles
@@ -24,5 +26,11 @@ public static class SafeFiles
     {
         if (new FileInfo(path).LinkTarget != null)
             throw new IOException("This path is a link, which the manager does not follow: " + path);
+    }
+
+    internal static string Sha256(string file)
+    {
+        using var stream = File.OpenRead(file);
+        return Convert.ToHexString(SHA256.HashData(stream));
     }
 }

@@ -1,5 +1,4 @@
 using System.IO.Compression;
-using System.Security.Cryptography;
 using System.Text.Json;
 
 namespace Renrozo.ModManager;
@@ -29,12 +28,6 @@ public sealed class SaveManager
         ? Directory.GetFiles(SaveDirectory).Where(f => Path.GetExtension(f).ToLowerInvariant() is ".sav" or ".idx")
         : [];
 
-    private static string Hash(string file)
-    {
-        using var stream = File.OpenRead(file);
-        return Convert.ToHexString(SHA256.HashData(stream));
-    }
-
     private void SaveState() => Json.Write(StateFile, State);
 
     /// <summary>
@@ -48,7 +41,7 @@ public sealed class SaveManager
         string directory = Directory.CreateDirectory(SnapshotDirectory(snapshot.Id)).FullName;
         foreach (var file in files)
         {
-            snapshot.Files.Add(new SnapshotFile(Path.GetFileName(file), new FileInfo(file).Length, Hash(file)));
+            snapshot.Files.Add(new SnapshotFile(Path.GetFileName(file), new FileInfo(file).Length, SafeFiles.Sha256(file)));
             File.Copy(file, Path.Combine(directory, Path.GetFileName(file)));
         }
         Json.Write(Path.Combine(directory, "manifest.json"), snapshot);
@@ -83,7 +76,7 @@ public sealed class SaveManager
         foreach (var file in snapshot.Files)
         {
             string path = Path.Combine(SnapshotDirectory(snapshot.Id), file.Name);
-            if (!File.Exists(path) || new FileInfo(path).Length != file.Size || Hash(path) != file.Sha256)
+            if (!File.Exists(path) || new FileInfo(path).Length != file.Size || SafeFiles.Sha256(path) != file.Sha256)
                 throw new InvalidDataException($"The save backup '{snapshot.Name}' is damaged: {file.Name} is missing or changed.");
         }
     }
