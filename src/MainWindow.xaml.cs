@@ -27,7 +27,7 @@ public partial class MainWindow : Window
         portable = new PortableStorage(executableDirectory);
         DataPath.Text = portable.RootDirectory;
         ReleaseLabel.Text = typeof(MainWindow).Assembly
-            .GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion;
+            .GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         try
         {
             // A remembered path takes priority, then the first discovered installation, then
