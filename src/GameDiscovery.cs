@@ -9,8 +9,8 @@ internal static class GameDiscovery
     internal static IEnumerable<string> Find()
     {
         var libraries = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        if (Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) is string s)
-            libraries.Add(s);
+        if (Registry.GetValue(@"HKEY_CURRENT_USER\Software\Valve\Steam", "SteamPath", null) is string steamPath)
+            libraries.Add(steamPath);
         libraries.Add(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86), "Steam"));
         // Snapshot with ToArray, because the loop adds library paths to the set and changing a
         // HashSet while enumerating it throws.

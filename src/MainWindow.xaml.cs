@@ -202,11 +202,11 @@ public partial class MainWindow : Window
 
     private void Import_Click(object sender, RoutedEventArgs e) => Run(() =>
     {
-        var current = RequireManager();
+        var profiles = RequireManager();
         if (MessageBox.Show(this,
             "Replace the modlist with the plugins and settings currently installed in the game folder? Disabled mods and other pending changes will leave the list. The previous list and its files are retained in recovery data. The game files will not change.",
             "Import installed mods", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
-        current.ImportInstalledToCurrentList();
+        profiles.ImportInstalledToCurrentList();
         // Import replaces the list, so old selections no longer match any row.
         Mods.SelectedItems.Clear();
         Refresh();
@@ -215,9 +215,9 @@ public partial class MainWindow : Window
 
     private void InstallFiles(IEnumerable<string> files)
     {
-        var current = RequireManager();
+        var profiles = RequireManager();
         var profile = RequireCurrentList();
-        foreach (var file in files) current.Install(profile, file);
+        foreach (var file in files) profiles.Install(profile, file);
         Refresh();
         Status.Text = "Package added. Changes saved automatically; Play deploys enabled mods.";
     }
@@ -380,12 +380,12 @@ public partial class MainWindow : Window
         if (busy) return;
         try
         {
-            var current = RequireManager();
+            var profiles = RequireManager();
             busy = true;
             Workspace.IsEnabled = false;
             // Progress<T> captures the UI context when it is created, so status updates from the
             // install land on the UI thread.
-            await current.InstallBepInEx(new Progress<string>(s => Status.Text = s));
+            await profiles.InstallBepInEx(new Progress<string>(s => Status.Text = s));
             Refresh();
             Status.Text = "BepInEx 5 ready. Play Renrozo will deploy the current list.";
         }
@@ -405,11 +405,11 @@ public partial class MainWindow : Window
     private (ModProfile Profile, DeploymentReview? Intended)? ResolveDeployment(
         Func<DeploymentReview, DeploymentResolution> choose)
     {
-        var current = RequireManager();
+        var profiles = RequireManager();
         var profile = RequireCurrentList();
         ProfileManager.EnsureStopped();
         DeploymentReview? intended = null;
-        var review = current.ReviewDeployment(profile);
+        var review = profiles.ReviewDeployment(profile);
         if (review.HasConflict)
         {
             var resolution = choose(review);
@@ -420,7 +420,7 @@ public partial class MainWindow : Window
             }
             if (resolution == DeploymentResolution.UseGameFiles)
             {
-                profile = current.ImportInstalledToCurrentList(review);
+                profile = profiles.ImportInstalledToCurrentList(review);
                 Refresh();
             }
             else intended = review;
@@ -438,7 +438,7 @@ public partial class MainWindow : Window
         });
         if (resolved is null) return;
         var (profile, intended) = resolved.Value;
-        var current = RequireManager();
+        var profiles = RequireManager();
         SavedGameSet? linked = null;
         if (profile.SaveSetId != null)
         {
@@ -454,15 +454,15 @@ public partial class MainWindow : Window
                 "Switch linked save set", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
                 return;
         }
-        current.Apply(profile, intended);
+        profiles.Apply(profile, intended);
         // saves is non-null whenever linked is set. The set is activated only after mods are
         // deployed.
         if (linked != null && saves!.State.ActiveSetId != linked.Id) saves.Activate(linked);
         saves?.Backup("Before launch — " + profile.Name, profile.Name);
         // ProcessStartInfo.Environment is only applied when UseShellExecute is false.
-        var psi = new System.Diagnostics.ProcessStartInfo(Path.Combine(current.GameDirectory, "Renrozo.exe"))
+        var psi = new System.Diagnostics.ProcessStartInfo(Path.Combine(profiles.GameDirectory, "Renrozo.exe"))
         {
-            WorkingDirectory = current.GameDirectory,
+            WorkingDirectory = profiles.GameDirectory,
             UseShellExecute = false
         };
         psi.Environment["SteamAppId"] = "YOUR_STEAM_APP_ID";
